@@ -29,6 +29,7 @@ namespace KNmRecPrBD.ServiceReference
 
         [OperationContract(Action = "http://kactus/IKNmRecPrWCF/AS_GetProviderNames",
             ReplyAction = "http://kactus/IKNmRecPrWCF/AS_GetProviderNamesResponse")]
+        [ServiceKnownType(typeof (object[]))]
         object AS_GetProviderNames();
 
         [OperationContract(Action = "http://kactus/IKNmRecPrWCF/AS_GetParams",
