@@ -17,11 +17,11 @@ namespace KactusServer
         public string Usuario { get; private set; }
         private string empresa;
 
-        private static List<object> Tabla(string ProviderName)
+        private static List<object> Tabla(string proveedor)
         {
             List<object> tabla;
-            if (!Tablas.TryGetValue(ProviderName, out tabla))
-                throw new FaultException("Proveedor desconocido: " + ProviderName);
+            if (!Tablas.TryGetValue(proveedor, out tabla))
+                throw new FaultException("Proveedor desconocido: " + proveedor);
             return tabla;
         }
 
