@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using KactusServer;
 using KNmRecPrBD;
+using KNmRecPrBD.ServiceReference;
 using Xunit;
 
 namespace KNmRecPrBD.Tests
@@ -56,6 +58,26 @@ namespace KNmRecPrBD.Tests
         {
             int cuantos;
             return knm.AS_GetRecords(proveedor, 0, out cuantos, 0, null, ref parametros, ref dueno);
+        }
+
+        // Sends each call to the real channel, then times out, as when the reply is lost after the server ran it.
+        public class TiempoAgotado : DispatchProxy
+        {
+            public object Servicio;
+
+            protected override object Invoke(MethodInfo metodo, object[] args)
+            {
+                metodo.Invoke(Servicio, args);
+                throw new TimeoutException();
+            }
+        }
+
+        private void AgotarTiempo()
+        {
+            var campo = typeof(KNmRecPr).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            var proxy = DispatchProxy.Create<IRecordService, TiempoAgotado>();
+            ((TiempoAgotado) (object) proxy).Servicio = campo.GetValue(knm);
+            campo.SetValue(knm, proxy);
         }
 
         #region Metodos KNmRecPr
@@ -231,6 +253,19 @@ namespace KNmRecPrBD.Tests
             servidor.Detener();
             servidor = new Servidor(puerto);
             Assert.Equal(2, ((object[]) Registros("Reinicio", "")).Length);
+        }
+
+        [Fact]
+        public void UnTiempoAgotadoTrasEscribirNoReenviaLaEscritura()
+        {
+            Login();
+            AgotarTiempo();
+            int errores;
+            Assert.Throws<COMException>(() => knm.AS_ApplyUpdates("Tiempo", new object[] { new object[] { 1, "Ana" } }, 0, out errores, ref dueno));
+            object salida;
+            string error;
+            Assert.Throws<COMException>(() => knm.EjecutarSQL(new object[] { "UPDATE t" }, out salida, out error));
+            Assert.Single((object[]) Registros("Tiempo", ""));
         }
         #endregion
     }

@@ -60,16 +60,9 @@ namespace KNmRecPrBD
                 }
                 return obj2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex3)
             {
-                InicializaServer();
-                
-                var obj2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj2 == null)
-                {
-                    return DBNull.Value;
-                }
-                return obj2;
+                throw new COMException(ex3.GetType().FullName + Message);
             }
             catch (Exception ex2)
             {
@@ -500,15 +493,9 @@ namespace KNmRecPrBD
                 pDataOUT = OUT;
                 return Num;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex2)
             {
-                InicializaServer();
-                
-                var IN = (object[]) pDataIN;
-                object[] OUT;
-                var Num = com.EjecutarSQL(IN, out OUT, out pStError);
-                pDataOUT = OUT;
-                return Num;
+                throw new COMException(ex2.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
