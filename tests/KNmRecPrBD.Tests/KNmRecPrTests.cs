@@ -76,7 +76,7 @@ namespace KNmRecPrBD.Tests
         {
             var campo = typeof(KNmRecPr).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
             var proxy = DispatchProxy.Create<IRecordService, TiempoAgotado>();
-            ((TiempoAgotado) (object) proxy).Servicio = campo.GetValue(knm);
+            ((TiempoAgotado) proxy).Servicio = campo.GetValue(knm);
             campo.SetValue(knm, proxy);
         }
 
