@@ -274,11 +274,11 @@ namespace KNmRecPrBD
             try
             {
                 g_data_in = p_data_in;
-                var TN = (object[]) p_data_in;
-                object[] OU;
-                var IN = com.ProgramLogin(TN, out OU, out p_txtError);
-                p_data_out = OU;
-                return IN;
+                var IN = (object[]) p_data_in;
+                object[] OUT;
+                var Num = com.ProgramLogin(IN, out OUT, out p_txtError);
+                p_data_out = OUT;
+                return Num;
             }
             catch (FaultException ex)
             {
