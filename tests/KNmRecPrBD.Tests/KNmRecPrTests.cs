@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using KactusServer;
-using KNmRecPrBD;
 using KNmRecPrBD.ServiceReference;
 using Xunit;
 

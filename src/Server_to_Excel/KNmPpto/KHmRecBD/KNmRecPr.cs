@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
-using KNmRecPrBD;
 using KNmRecPrBD.ServiceReference;
 using KactusDiscovery;
 using Midas;
