@@ -420,8 +420,7 @@ namespace KNmRecPrBD
             try
             {
                 var IN = (object[]) pDataIN;
-                var Num = com.GenerarRMT(IN);
-                return Num;
+                return com.GenerarRMT(IN);
             }
             catch (FaultException ex)
             {
