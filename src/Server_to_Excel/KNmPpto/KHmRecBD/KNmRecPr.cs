@@ -91,8 +91,7 @@ namespace KNmRecPrBD
 
             try
             {
-                object obj;
-                obj = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
+                object obj = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
                 Params = "";
                 return obj;
             }
@@ -104,8 +103,7 @@ namespace KNmRecPrBD
             {
                 InicializaServer();
 
-                object obj2;
-                obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
+                object obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
                 Params = "";
                 return obj2;
             }
@@ -113,8 +111,7 @@ namespace KNmRecPrBD
             {
                 InicializaServer();
                 
-                object obj2;
-                obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
+                object obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Args, ref OwnerData);
                 Params = "";
                 return obj2;
             }
